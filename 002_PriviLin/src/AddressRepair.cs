@@ -1,0 +1,45 @@
+using System;
+using System.Threading.Tasks;
+using static System.Net.WebRequestMethods;
+
+namespace PriviLin
+{
+    public class AddressRepair
+    {
+        private readonly ProgressWindow _progress;
+
+        public AddressRepair(ProgressWindow progressWindow)
+        {
+            _progress = progressWindow;
+        }
+
+        /// <summary>
+        /// Pads German postcodes with leading zeros to 5 characters, so "123" becomes "00123".
+        /// Longer postcodes are left as they are. One try covers the whole loop, so a person with a
+        /// null plz ends processing for the rest of the list.
+        /// </summary>
+        public async Task Perform(KasAddressList list)
+        {
+            try
+            {
+                foreach (KasPerson p in list.KasPersons)
+                {
+                    if (p.IsGermany())
+                    {
+                        if(p.plz.Length <= 4)
+                        {
+                            while(p.plz.Length <= 4)
+                            {
+                                p.plz = "0" + p.plz;
+                            }
+                        }
+                    }
+                }
+            }
+            catch(Exception e)
+            {
+                Logger.Log("Error while performing address shortener: " + e.Message, Logger.LogType.Error);
+            }
+        }
+    }
+}
