@@ -34,8 +34,8 @@ public static class PdfExportUtility
         // order of the course pages. The per-semester "n/m" counter depends on courses of one
         // semester being consecutive.
         List<(int Semester, CourseCrafter.CourseInstance Instance)> courses = CourseCrafter.GeneratedCourses
-            .OrderBy(course => course.Semester)
-            .ThenBy(course => course.Instance.Sport.Name)
+            .OrderBy(course => course.semester)
+            .ThenBy(course => course.course.Sport.Name)
             .ToList();
 
         // With no courses, the file gets a single notice page and no overview or missing-students
