@@ -9,7 +9,6 @@ using Avalonia.Threading;
 using PriviLin.Wiki;
 using System.Diagnostics;
 using System.Text.Json;
-using PriviLin.Mks;
 
 namespace PriviLin
 {
@@ -47,6 +46,7 @@ namespace PriviLin
 
             Global.Load();
             Settings.Load();
+            RefreshCustomerItems();
             if (!string.IsNullOrWhiteSpace(Global._instance.config_path))
                 TbConfigPath.Text = PathUtilities.NormalizeFileSystemPath(Global._instance.config_path);
             // The saved options are loaded before their change handlers are hooked, so filling the

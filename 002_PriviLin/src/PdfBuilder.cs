@@ -1,5 +1,5 @@
 using System.Text;
-using PriviLin.Forms;
+using PdfSharp;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;

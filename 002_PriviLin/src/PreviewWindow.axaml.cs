@@ -24,6 +24,13 @@ public partial class PreviewWindow : Window, INotifyPropertyChanged
         }
     }
 
+    /// <summary>
+    /// The XAML loader needs a parameterless constructor; it shows an empty list.
+    /// </summary>
+    public PreviewWindow() : this(new List<KasPerson>())
+    {
+    }
+
     public PreviewWindow(IEnumerable<KasPerson> addresses)
     {
         InitializeComponent();
