@@ -13,7 +13,7 @@ namespace PriviLin
     {
         public static Global _instance = new Global();
 
-        public static string FolderPath =>
+        private static string FolderPath =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "privilin");
 
         public string config_path = FolderPath;

@@ -13,7 +13,9 @@ namespace PriviLin
     {
         public int id;
         public int refsid;
-        public string anrede, titel, vorname, adel, name, namezus, anredzus, strasse, strasse2, plz, ort, land, pplz, postfach, name1, name2, name3, name4, name5, funktion, funktion2, abteilung, funktionad;
+        public string anrede, titel, vorname, adel, name, namezus, anredzus;
+        public string strasse, strasse2, plz, ort, land, pplz, postfach;
+        public string name1, name2, name3, name4, name5, funktion, funktion2, abteilung, funktionad;
 
         /// <summary>
         /// The postcode the last label used, set by AddressCreator.
@@ -30,7 +32,10 @@ namespace PriviLin
         {
         }
 
-        public KasPerson(int id, int refsid, string anrede, string titel, string vorname, string adel, string name, string namezus, string anredzus, string strasse, string strasse2, string plz, string ort, string land, string pplz, string postfach, string name1, string name2, string name3, string name4, string name5, string funktion, string funktion2, string abteilung, string funktionad)
+        public KasPerson(int id, int refsid, string anrede, string titel, string vorname, string adel, string name,
+            string namezus, string anredzus, string strasse, string strasse2, string plz, string ort, string land,
+            string pplz, string postfach, string name1, string name2, string name3, string name4, string name5,
+            string funktion, string funktion2, string abteilung, string funktionad)
         {
             this.id = id;
             this.refsid = refsid;

@@ -174,4 +174,17 @@ public class AddressSetTests : PriviLinTestBase
         Assert.Empty(Result("intersection (2)"));
         Assert.DoesNotContain(Settings._instance.addressSets.addresses, s => s.ID == a.ID || s.ID == b.ID);
     }
+
+    [AvaloniaFact]
+    public void CompareAddresses_MatchesRefsidOnlyWhenSet_AndFinalAddressOnEveryField()
+    {
+        KasPerson Person(int refsid, string street) => new(1, refsid, "Herr", "", "Max", "", "Muster", "", "", street, "", "12345", "Ort", "", "", "", "", "", "", "", "", "", "", "", "");
+        var combine = new CombineAddresses(new ProgressWindow());
+
+        Assert.True(combine.CompareAddresses(Person(5, "Weg 1"), Person(5, "Weg 2"), CombineAddresses.CombineType.refsid));
+        Assert.False(combine.CompareAddresses(Person(0, "Weg 1"), Person(0, "Weg 1"), CombineAddresses.CombineType.refsid));
+        Assert.True(combine.CompareAddresses(Person(1, "Weg 1"), Person(2, "Weg 1"), CombineAddresses.CombineType.final_adress));
+        Assert.False(combine.CompareAddresses(Person(1, "Weg 1"), Person(1, "Weg 2"), CombineAddresses.CombineType.final_adress));
+        Assert.False(combine.CompareAddresses(Person(1, "Weg 1"), Person(1, "Weg 1"), CombineAddresses.CombineType.none));
+    }
 }

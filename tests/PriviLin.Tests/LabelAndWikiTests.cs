@@ -106,7 +106,14 @@ public class WikiTests : PriviLinTestBase
         editor.FindControl<TextBox>("TbContent")!.Text = "# Titel";
         Click(editor.FindControl<Button>("BtnSave")!);
         Assert.Equal("# Titel", File.ReadAllText(page));
-        Assert.Equal("# Titel", Get<MarkdownScrollViewer>(window, "MsvWikiView").Markdown);
+        var view = Get<MarkdownScrollViewer>(window, "MsvWikiView");
+        // The page is read asynchronously; its text reaches the view through the dispatcher.
+        for (int i = 0; i < 200 && view.Markdown != "# Titel"; i++)
+        {
+            Thread.Sleep(10);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.Equal("# Titel", view.Markdown);
 
         File.WriteAllText(Path.Combine(Global._instance.wiki_storage_path, "neu.md"), "");
         Click(Get<Button>(window, "BtnReloadWiki"));

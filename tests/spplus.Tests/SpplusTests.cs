@@ -266,6 +266,25 @@ public class SpplusTests
     }
 
     [AvaloniaFact]
+    public void ValidateCourses_ReportsEachBrokenRule()
+    {
+        NewWindow();
+        var football = Settings.Instance.Sports.Single(sport => sport.Name == "Fußball");
+        CourseCrafter.CourseInstance Course(params string[] ids) => new() { Sport = football, Students = ids.ToList() };
+        var full = Enumerable.Range(1, 26).Select(i => "S" + i).ToArray();
+
+        var errors = CourseCrafter.ValidateCourses(new() { (2, Course("A", "A")), (1, Course(full)), (1, Course("S1", "B", "C", "D", "E")) });
+
+        Assert.Contains("[Min] Fußball (Sem 2): 2 < 5", errors);
+        Assert.Contains("[Max] Fußball (Sem 1): 26 > 25", errors);
+        Assert.Contains("[Semester] Fußball darf nicht in Semester 2 stattfinden", errors);
+        Assert.Contains("[Kurs-Duplikat] A mehrfach in Fußball (Sem 2)", errors);
+        Assert.Contains("[Doppelt] Schüler S1 doppelt in Semester 1", errors);
+        Assert.Contains("[Sport-Semester] Fußball in Sem 1: 2 Kurse > erlaubt 1", errors);
+        Assert.Empty(CourseCrafter.ValidateCourses(new() { (1, Course("A", "B", "C", "D", "E")) }));
+    }
+
+    [AvaloniaFact]
     public void MessageBox_ShowsTheButtonsOfItsKind_AndGivesTheClickedOne()
     {
         var opened = new List<Window>();
