@@ -62,8 +62,7 @@ namespace PriviLin
 
         public static AddressPatch Import(Uri path)
         {
-            return JsonConvert.DeserializeObject<AddressPatch>(File.ReadAllText(PathUtilities.NormalizeFileSystemPath(path)))
-                   ?? throw new InvalidDataException("Leerer Adress-Patch");
+            return JsonConvert.DeserializeObject<AddressPatch>(File.ReadAllText(PathUtilities.NormalizeFileSystemPath(path)))!;
         }
 
         /// <summary>
