@@ -14,7 +14,7 @@ namespace PriviLin
         public static Global _instance = new Global();
 
         private static string FolderPath =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "privilin");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "privilin");
 
         public string config_path = FolderPath;
         public string wiki_storage_path = Path.Combine(FolderPath, "wiki");

@@ -23,7 +23,7 @@ public class TestApp
 }
 
 /// <summary>
-/// Each test gets its own application-data folder, so Global and Settings start empty.
+/// Each test gets its own application-data folder, not made yet as on a first start, so Global and Settings start empty.
 /// </summary>
 public abstract class PriviLinTestBase
 {
@@ -34,7 +34,7 @@ public abstract class PriviLinTestBase
 
     protected PriviLinTestBase()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Global._instance = new Global();
         Settings._instance = new Settings();
         _hook = Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => Opened.Add(window));
@@ -119,6 +119,9 @@ public class StartAndSettingsTests : PriviLinTestBase
     {
         var window = Start(LCModule.Addressmanagement, LCModule.Wiki);
 
+        var folder = Path.Combine(Home, ".config", "privilin");
+        Assert.Equal(folder, Get<TextBox>(window, "TbConfigPath").Text);
+        Assert.True(File.Exists(Path.Combine(folder, "settings.json")));
         Assert.Equal(WindowState.Maximized, window.WindowState);
         Assert.True(Get<TabItem>(window, "Addressmanagement").IsVisible && Get<TabItem>(window, "Wiki").IsVisible);
         Assert.False(Get<TabItem>(window, "Pricemanagement").IsVisible);
