@@ -580,21 +580,27 @@ namespace spplus
                         newCourse.Students.Add(studentId);
                     }
 
+                    var takenStudents = new List<((int semester, CourseInstance course) course, string studentId)>();
                     foreach (var borrowed in borrowedStudents)
                     {
                         if (newCourse.Students.Count >= sport.MaxStudents) break;
                         if (newCourse.Students.Contains(borrowed.studentId)) continue;
 
-                        // A borrowed student leaves their course in the source semester.
-                        borrowed.course.course.Students.Remove(borrowed.studentId);
-                        students_in_semester[borrowed.course.semester - 1].Remove(borrowed.studentId);
+                        takenStudents.Add(borrowed);
                         newCourse.Students.Add(borrowed.studentId);
                     }
 
                     // Checked again because MaxStudents and skipped duplicates can leave fewer
-                    // students than counted above.
+                    // students than counted above. The borrowed students then keep their courses.
                     if (newCourse.Students.Count < minRequired)
                         continue;
+
+                    // A borrowed student leaves their course in the source semester.
+                    foreach (var borrowed in takenStudents)
+                    {
+                        borrowed.course.course.Students.Remove(borrowed.studentId);
+                        students_in_semester[borrowed.course.semester - 1].Remove(borrowed.studentId);
+                    }
 
                     foreach (var studentId in newCourse.Students)
                     {

@@ -14,11 +14,12 @@ namespace spplus
         public MessageBox()
         {
             InitializeComponent();
-            Opened += OnOpened;
+            OnOpened(this, EventArgs.Empty);
         }
 
         /// <summary>
-        /// Runs on every open, clearing result, data and optional controls so nothing carries over.
+        /// Runs once when the box is made, before a caller sets its data and buttons, clearing
+        /// result, data and optional controls so nothing carries over from the layout.
         /// </summary>
         private void OnOpened(object? sender, EventArgs e)
         {
@@ -47,13 +48,9 @@ namespace spplus
         {
             var box = new MessageBox { Title = title };
             box.TbText.Text = text;
-            // Hooked after OnOpened, so the buttons of this kind are shown once it has cleared them.
-            box.Opened += (_, _) =>
-            {
-                box.ShowYes = box.ShowNo = buttons is MessageBoxButton.YesNo or MessageBoxButton.YesNoCancel;
-                box.ShowContinue = buttons is MessageBoxButton.Ok or MessageBoxButton.OkCancel;
-                box.ShowCancel = buttons is MessageBoxButton.OkCancel or MessageBoxButton.YesNoCancel;
-            };
+            box.ShowYes = box.ShowNo = buttons is MessageBoxButton.YesNo or MessageBoxButton.YesNoCancel;
+            box.ShowContinue = buttons is MessageBoxButton.Ok or MessageBoxButton.OkCancel;
+            box.ShowCancel = buttons is MessageBoxButton.OkCancel or MessageBoxButton.YesNoCancel;
             var closed = new TaskCompletionSource<MessageBoxResult>();
             box.Closed += (_, _) => closed.TrySetResult(box._clicked);
             if (owner is null)

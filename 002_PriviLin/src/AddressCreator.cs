@@ -249,11 +249,12 @@ namespace PriviLin
             return false;
         }
         /// <summary>
-        /// Works on the untrimmed value. Longer values are cut to 5 characters, so "12345 " becomes
-        /// "12345". Shorter values are padded with leading zeros, so "1234" becomes "01234".
+        /// Works on the trimmed value, as CheckPLZ does. Longer values are cut to 5 characters.
+        /// Shorter values are padded with leading zeros, so "1234" becomes "01234".
         /// </summary>
         public static string NormalizeGermanPLZ(string plz)
         {
+            plz = plz.Trim();
             if(plz.Length == 5)
             {
                 return plz;

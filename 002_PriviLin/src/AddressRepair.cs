@@ -15,8 +15,7 @@ namespace PriviLin
 
         /// <summary>
         /// Pads German postcodes with leading zeros to 5 characters, so "123" becomes "00123".
-        /// Longer postcodes are left as they are. One try covers the whole loop, so a person with a
-        /// null plz ends processing for the rest of the list.
+        /// Longer postcodes are left as they are, and a person without plz is skipped.
         /// </summary>
         public async Task Perform(KasAddressList list)
         {
@@ -24,7 +23,7 @@ namespace PriviLin
             {
                 foreach (KasPerson p in list.KasPersons)
                 {
-                    if (p.IsGermany())
+                    if (p.IsGermany() && p.plz != null)
                     {
                         if(p.plz.Length <= 4)
                         {

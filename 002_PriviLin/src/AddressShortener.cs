@@ -46,11 +46,12 @@ namespace PriviLin
                         }
                     }
                 }
-                // Each collected refsid removes only the first entry with that refsid. If three
-                // entries share one, two remain.
+                // Each collected refsid removes the first entries with that refsid until one is
+                // left. If three entries share one, the last remains.
                 foreach (int id in removedids)
                 {
-                    list.KasPersons.Remove(list.KasPersons.FirstOrDefault(x => x.refsid == id));
+                    while (list.KasPersons.Count(x => x.refsid == id) > 1)
+                        list.KasPersons.Remove(list.KasPersons.FirstOrDefault(x => x.refsid == id));
                 }
 
                 // Ids are collected first and removed afterwards, because removing while the

@@ -21,9 +21,9 @@ namespace PriviLin
                 // No Progress is passed here, so the set methods run without log messages.
                 var result = await Execute(address_lists, type, comb_type, exportUnused);
 
-                // Execute returns (null, null) instead of throwing, so this removal runs whatever
-                // the result was.
-                if (deleteOld == true)
+                // Execute returns (null, null) instead of throwing, so the old lists are removed
+                // only when a combined list came back.
+                if (deleteOld == true && result.combined != null)
                 {
                     foreach (var list in address_lists)
                     {

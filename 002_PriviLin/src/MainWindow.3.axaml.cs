@@ -361,7 +361,7 @@ public partial class MainWindow : Window
 
     private void BtnSettingsNewCountryAlternative_OnClick(object? sender, RoutedEventArgs e)
     {
-        if (string.IsNullOrWhiteSpace(TbSettingsNewCountryAlternative.Text))
+        if (string.IsNullOrWhiteSpace(TbSettingsNewCountryAlternative.Text) || _selectedCountry == null)
             return;
 
         // Nothing checks for duplicates, so the same spelling can be added more than once.
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
 
     private void TbSettingsCountryTranslation_OnTextChanged(object? sender, TextChangedEventArgs e)
     {
-        if (!string.IsNullOrWhiteSpace(TbSettingsCountryTranslation.Text))
+        if (!string.IsNullOrWhiteSpace(TbSettingsCountryTranslation.Text) && _selectedCountry != null)
         {
             _selectedCountry.translation = TbSettingsCountryTranslation.Text.Trim();
             RefreshCountryView();
@@ -382,7 +382,7 @@ public partial class MainWindow : Window
     {
         // Blank input is ignored, so clearing the box keeps the previous name. A non-blank name
         // takes effect at once and the list is rebuilt to show it.
-        if (!string.IsNullOrWhiteSpace(TbSettingsCountryName.Text))
+        if (!string.IsNullOrWhiteSpace(TbSettingsCountryName.Text) && _selectedCountry != null)
         {
             _selectedCountry.name = TbSettingsCountryName.Text.Trim();
             RefreshCountryView();
@@ -523,8 +523,8 @@ public partial class MainWindow : Window
 
     private async void MnIAdSetRename_OnClick(object? sender, RoutedEventArgs e)
     {
-        int currentID = (LstCustomerAdressSets.SelectedItems[0] as KasAddressList).ID;
-        int cus_id = (LstCustomers.SelectedItems[0] as Customer).ID;
+        int currentID = (LstCustomerAdressSets.SelectedItem as KasAddressList)?.ID ?? -1;
+        int cus_id = (LstCustomers.SelectedItem as Customer)?.ID ?? -1;
         // This placeholder stays in use when no set has the selected ID. The rename then changes
         // an object that is not in the settings, so nothing is saved for it.
         KasAddressList current_set = new KasAddressList("");
@@ -536,8 +536,8 @@ public partial class MainWindow : Window
             }
         }
 
-        // The set and customer IDs above are read before this check, so it only guards the rename
-        // itself.
+        // The set and customer IDs above are -1 when nothing is selected, and this check then
+        // skips the rename.
         if (LstCustomerAdressSets.SelectedItems.Count > 0)
         {
             try
@@ -650,8 +650,9 @@ public partial class MainWindow : Window
 
         if (result == MessageBoxResult.Yes)
         {
-            int cur_cus_id = (LstCustomers.SelectedItems[0] as Customer).ID;
-            int currentID = (LstCustomerAdressSets.SelectedItems[0] as KasAddressList).ID;
+            // -1 when nothing is selected, so no set matches below.
+            int cur_cus_id = (LstCustomers.SelectedItem as Customer)?.ID ?? -1;
+            int currentID = (LstCustomerAdressSets.SelectedItem as KasAddressList)?.ID ?? -1;
             try
             {
                 foreach (KasAddressList ba in Settings._instance.addressSets.addresses)

@@ -184,9 +184,9 @@ namespace PriviLin
             new ResultWindow(people, addresSetID).Show();
             
             Settings.Save();
-            // This needs a customer still selected when the work finishes; otherwise the cast
-            // yields null and the refresh throws.
-            RefreshAddressSetListItems((LstCustomers.SelectedItem as Customer).ID); 
+            // The customer may have been deselected while the work ran; then nothing is refreshed.
+            if (LstCustomers.SelectedItem is Customer customer)
+                RefreshAddressSetListItems(customer.ID); 
         }
         
         //Address Shortener
@@ -201,7 +201,8 @@ namespace PriviLin
             progressWindow.Close();
             
             Settings.Save();
-            RefreshAddressSetListItems((LstCustomers.SelectedItem as Customer).ID);
+            if (LstCustomers.SelectedItem is Customer customer)
+                RefreshAddressSetListItems(customer.ID);
         }
 
         private async void StartAddressRepairer(KasAddressList set)
@@ -215,7 +216,8 @@ namespace PriviLin
             ProgressWindow.Close();
             
             Settings.Save();
-            RefreshAddressSetListItems((LstCustomers.SelectedItem as Customer).ID);
+            if (LstCustomers.SelectedItem is Customer customer)
+                RefreshAddressSetListItems(customer.ID);
         }
         
         //on exit

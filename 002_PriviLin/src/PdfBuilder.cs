@@ -204,9 +204,9 @@ namespace PriviLin
                     return;
                 }
 
-                // Every ".pdf" in the path is replaced, e.g. "out.pdf" becomes
-                // "out-international.pdf".
-                string pathInter = outputPath.Replace(".pdf", "-international.pdf");
+                // The suffix goes before the extension, e.g. "out.pdf" becomes
+                // "out-international.pdf" and "out.PDF" becomes "out-international.PDF".
+                string pathInter = Path.ChangeExtension(outputPath, null) + "-international" + Path.GetExtension(outputPath);
                 if (addresses.Count > 0)
                 {
                     CreateAddressLabelPdfWithPlaceholder(addresses, placeholderText, outputPath, pvst);
@@ -593,13 +593,16 @@ namespace PriviLin
                             // a new line. Runs of different styles share a line, and their widths
                             // are summed.
                             var taken = FitTextToWidth(gfx, remaining, font, available);
-                            if (string.IsNullOrEmpty(taken))
+                            if (string.IsNullOrEmpty(taken) && currentLine.Count > 0)
                             {
                                 // Not even one character fits in the rest of this line, so a new
                                 // line is started and the text is tried again with the full width.
                                 PushLine();
                                 continue;
                             }
+                            // On an empty line a character too wide for the whole width is taken
+                            // anyway, so the text still moves on.
+                            if (string.IsNullOrEmpty(taken)) taken = remaining.Substring(0, 1);
 
                             currentLine.Add(new TextRun
                             {
@@ -935,6 +938,7 @@ namespace PriviLin
             double rightValColW = thirdRowRightHeartCol - (rightValColX - x) - 5;
             gfx.DrawString(ps.rsEinldat, fontText, XBrushes.Black, new XRect(rightValColX, y + topRowH + secondRowH + thirdRowH + 4, rightValColW, 14), XStringFormats.TopRight);
             gfx.DrawString(ps.rsAMANr, fontText, XBrushes.Black, new XRect(rightValColX, rightY1 + 4, rightValColW, 14), XStringFormats.TopRight);
+            gfx.DrawString(ps.rsBundGew, fontText, XBrushes.Black, new XRect(rightValColX, rightY2 + 4, rightValColW, 14), XStringFormats.TopRight);
             if (ps.rsBundNrPal > 0)
             {
                 gfx.DrawString(pal_nr?.ToString() ?? string.Empty, fontText, XBrushes.Black, new XRect(rightValColX, rightY3 + 4, rightValColW, 14), XStringFormats.TopRight);

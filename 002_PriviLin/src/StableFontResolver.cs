@@ -207,7 +207,10 @@ namespace PriviLin
                         return kv.Value;
                 }
 
-                // An unknown family returns null.
+                // Without any loaded family, ResolveTypeface names the standard face, which then
+                // comes from PDFsharp's own Segoe WP. Any other unknown family returns null.
+                if (_families.Count == 0)
+                    return PdfSharp.WPFonts.FontDataHelper.SegoeWP;
                 return null;
             }
             catch (System.Exception e)

@@ -55,6 +55,11 @@ public class AddressSetTests : PriviLinTestBase
         var set = ImportSet(window, customer, "alt", Row(1, "Max", "Muster", "Weg 1", "12345", "Berlin"));
         var doomed = ImportSet(window, customer, "weg", Row(2, "Eva", "Beispiel", "Weg 2", "12345", "Berlin"));
 
+        Click(Get<MenuItem>(window, "MnIAdSetRename"));
+        Assert.Empty(Opened.OfType<NamingWindow>());
+        Click(Get<MenuItem>(window, "MnIAdSetDelete"));
+        Click(Assert.Single(window.OwnedWindows.OfType<MessageBox>()).FindControl<Button>("BtnYes")!);
+        Assert.Equal(2, Settings._instance.addressSets.addresses.Count);
         SelectSets(window, set);
         Click(Get<MenuItem>(window, "MnIAdSetRename"));
         var naming = Last<NamingWindow>();
@@ -126,10 +131,13 @@ public class AddressSetTests : PriviLinTestBase
             Row(3, "C", "Doppelt", "Weg", "12345", "Ort"),
             Row(3, "D", "Doppelt", "Weg", "12345", "Ort"),
             Row(4, "E", "Buchstaben", "Weg", "abc", "Ort"));
+        set.KasPersons.Insert(0, new KasPerson(99, 5, "", "", "F", "", "Ohne", "", "", "Weg", "", null!, "Ort", "", "", "", "", "", "", "", "", "", "", "", ""));
         SelectSets(window, set);
+        // The work ends after the customer was deselected.
+        Get<ListBox>(window, "LstCustomers").SelectedIndex = -1;
 
         Click(Get<Button>(window, "BtnRepair"));
-        Assert.Equal(new[] { "01234", "123", "12345", "12345", "00abc" }, set.KasPersons.Select(p => p.plz));
+        Assert.Equal(new[] { null, "01234", "123", "12345", "12345", "00abc" }, set.KasPersons.Select(p => p.plz));
 
         SelectSets(window, set);
         Click(Get<Button>(window, "BtnCheck"));
@@ -167,6 +175,10 @@ public class AddressSetTests : PriviLinTestBase
         Assert.Equal(new[] { 1, 2, 3 }, Result("union").Select(p => p.refsid));
         Assert.Equal(new[] { 2 }, Result("intersection").Select(p => p.refsid));
         Assert.Equal(new[] { 1, 3 }, Result("symmetric_difference").Select(p => p.refsid));
+
+        var (combined, rest) = new CombineAddresses(new ProgressWindow()).Perform(new() { a, b }, "unbekannt", CombineAddresses.CombineType.refsid, false, true).Result;
+        Assert.Null(combined);
+        Assert.Contains(a, Settings._instance.addressSets.addresses);
 
         Get<RadioButton>(window, "RbCompfinAd").IsChecked = true;
         Get<CheckBox>(window, "CbMergeDeleteOld").IsChecked = true;

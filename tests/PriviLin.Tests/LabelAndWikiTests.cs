@@ -46,6 +46,25 @@ public class LabelTests : PriviLinTestBase
         Assert.Equal(2, Pages("-Leitzettel"));
         Assert.Equal(1, Pages("-Leitzettel-International"));
         Assert.Equal(new[] { "10115", "10117", "20095", "75001" }, set.KasPersons.Select(p => p.used_plz).Order());
+
+        new PdfBuilder(Settings._instance.pdfExport).CreateAddressLabelPdfFromAddressSetWithPlaceholder(set.ID, "", false, Path.Combine(Home, "gross.PDF"));
+        Assert.Equal(1, PdfReader.Open(Path.Combine(Home, "gross-international.PDF"), PdfDocumentOpenMode.Import).PageCount);
+        Assert.Equal(1, PdfReader.Open(Path.Combine(Home, "gross.PDF"), PdfDocumentOpenMode.Import).PageCount);
+
+        // Paddings as wide as the cell leave no room for a single character.
+        var narrow = new PdfExportSettings { cellPaddingLeftMm = 40, cellPaddingRightMm = 40 };
+        new PdfBuilder(narrow).CreateAddressLabelPdfWithPlaceholder(new() { "Max Muster" }, "", Path.Combine(Home, "schmal.pdf"), false);
+        Assert.True(File.Exists(Path.Combine(Home, "schmal.pdf")));
+    }
+
+    [AvaloniaFact]
+    public void FontResolver_WithoutFontFiles_SuppliesTheFaceItNames()
+    {
+        var resolver = new StableFontResolver(Path.Combine(Home, "keine-schriften"));
+
+        var face = resolver.ResolveTypeface("Arial", true, false);
+
+        Assert.NotEmpty(resolver.GetFont(face.FaceName));
     }
 
     [AvaloniaFact]
@@ -73,11 +92,16 @@ public class LabelTests : PriviLinTestBase
         var customer = AddCustomer(window, "Kunde");
         var set = ImportSet(window, customer, "adressen",
             Row(1, "Max", "Muster", "Weg 1", "12345", "Berlin", pplz: "12399", postfach: "77"),
-            Row(2, "Eva", "Muster", "Weg 2", "1234x", "Berlin"));
+            Row(2, "Eva", "Muster", "Weg 2", "1234x", "Berlin"),
+            Row(3, "Leo", "Leer", "Weg 3", "", "Berlin"));
+        // As typed in the preview, with a leading space.
+        set.KasPersons[2].PostalCode = " 12345";
 
         Assert.Equal("\nHerr Max Muster\nPostfach 77\n12399 Berlin\n", AddressCreator.CreateFinalMarkdownString(set.KasPersons[0].id));
         Assert.Equal("12399", set.KasPersons[0].used_plz);
         Assert.Null(AddressCreator.CreateFinalMarkdownString(set.KasPersons[1].id));
+        Assert.EndsWith("\n12345 Berlin\n", AddressCreator.CreateFinalMarkdownString(set.KasPersons[2].id));
+        Assert.Equal("12345", set.KasPersons[2].used_plz);
     }
 }
 
@@ -121,9 +145,20 @@ public class WikiTests : PriviLinTestBase
         Click(Get<Button>(window, "OpenFolderButton"));
 
         Click(editor.FindControl<Button>("BtnDelete")!);
+        Last<MessageBox>().Close();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(File.Exists(page) && editor.IsVisible);
+        Click(editor.FindControl<Button>("BtnDelete")!);
         Click(Last<MessageBox>().FindControl<Button>("BtnYes")!);
         Assert.False(File.Exists(page));
         Assert.False(editor.IsVisible);
+
+        // A page deleted outside the program while the tree still shows it.
+        tree.SelectedItem = tree.Items.Cast<TreeViewItem>().Single(i => (string)i.Header! == "neu.md");
+        File.Delete(Path.Combine(Global._instance.wiki_storage_path, "neu.md"));
+        Click(Get<Button>(window, "EditButton"));
+        Assert.Equal("Die Datei existiert nicht", Last<MessageBox>().FindControl<TextBlock>("TbText")!.Text);
+        Assert.False(Last<EditorWindow>().IsVisible);
     }
 
     private void Name(MainWindow window, string button, string name)

@@ -183,6 +183,9 @@ public class StartAndSettingsTests : PriviLinTestBase
     public void Countries_AddRenameTranslateAlternatives_AndLabelUsesTranslation()
     {
         var window = Start(LCModule.Addressmanagement);
+        Type(Get<TextBox>(window, "TbSettingsNewCountryAlternative"), "AT");
+        Click(Get<Button>(window, "BtnSettingsNewCountryAlternative"));
+        Type(Get<TextBox>(window, "TbSettingsCountryTranslation"), "AUSTRIA");
         Type(Get<TextBox>(window, "TbSettingsNewCountry"), "Österreich");
         Click(Get<Button>(window, "BtnSettingsNewCountry"));
         var list = Get<ListBox>(window, "CountryList");

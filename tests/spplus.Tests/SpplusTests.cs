@@ -174,6 +174,21 @@ public class SpplusTests
     }
 
     [AvaloniaFact]
+    public void Craft_KeepsBorrowedStudentsInTheirCourse_WhenTheNewCourseStaysTooSmall()
+    {
+        var window = NewWindow();
+        Settings.Instance.Sports = new() { new Sport("Klettern") { MinStudents = 6, Semester = new[] { 0, 1, 1, 0 }, AlternativeNames = { "Sport_KL" } } };
+        Settings.Instance.NumCoursesPerSemester = new[] { 0, 1, 1, 0 };
+        // S1 and S2 choose the sport twice, so they still wait for it after their first course.
+        var ids = new[] { "S3", "S4", "S5", "S6", "S7", "S8", "S9", "S1", "S1", "S2", "S2" };
+        Settings.Instance.Students.AddRange(import.ImportStudentsFromFile(WriteCsv(ids.Select(id => $"Schüler ({id}),x,Sport_KL"))));
+
+        Click(Get<Button>(window, "BtnCraftCourses"));
+
+        Assert.All(Settings.Instance.Students, student => Assert.Equal("Klettern", student.Result[1]));
+    }
+
+    [AvaloniaFact]
     public void ChangeCourse_FromContextMenu_MovesStudentInThatSemester()
     {
         var window = NewWindow();
@@ -305,5 +320,10 @@ public class SpplusTests
         Assert.True(box.ShowContinue && !box.ShowYes && !box.Result);
         box.Close();
         Assert.Equal(MessageBoxResult.Cancel, ok.Result);
+
+        var configured = new MessageBox { DataContext = "Daten", ShowProgressBar = true, ShowCancel = true };
+        configured.Show();
+        Assert.True(configured.ShowProgressBar && configured.ShowCancel && !configured.ShowYes);
+        Assert.Equal("Daten", configured.DataContext);
     }
 }

@@ -30,11 +30,15 @@ public partial class EditorWindow : Window
             } else if (!string.IsNullOrWhiteSpace(this.filename))
             {
                 MessageBox.Show(null, "Die Datei existiert nicht", "Fehler", MessageBoxButton.Ok);
-                Close();
+                // Closed once shown: a window closed before it was shown cannot be shown.
+                Opened += (_, _) => Close();
             }
 
         } catch (Exception e)
         {
+            // A file that cannot be read is not opened, so saving cannot overwrite it with nothing.
+            MessageBox.Show(null, "Die Datei konnte nicht gelesen werden", "Fehler", MessageBoxButton.Ok);
+            Opened += (_, _) => Close();
             Logger.Log("Error while : " + e.Message, Logger.LogType.Error);
         }
     }
@@ -60,9 +64,9 @@ public partial class EditorWindow : Window
 
     private async void BtnDelete_OnClick(object sender, RoutedEventArgs e)
     {
-        // Only an explicit No cancels. Every other result goes on to delete the file.
+        // Only an explicit Yes deletes; No and closing the box cancel.
         var result = await MessageBox.Show(null, "Sicher?", "Sicher?", MessageBoxButton.YesNo);
-        if (result==MessageBoxResult.No)
+        if (result!=MessageBoxResult.Yes)
             return;
         try
         {
@@ -70,10 +74,11 @@ public partial class EditorWindow : Window
         }
         catch (Exception ex)
         {
+            MessageBox.Show(null, "Die Datei konnte nicht gelöscht werden:\n" + ex.Message, "Fehler", MessageBoxButton.Ok);
             Logger.Log("Error while : " + ex.Message, Logger.LogType.Error);
+            return;
         }
-        // The tree is rebuilt and the window closed even if the delete threw; that error goes only
-        // to the log.
+        // The tree is rebuilt and the window closed only after the file was deleted.
         MainWindow._instance.PopulateNavTree(null, null);
         Close();
     }
