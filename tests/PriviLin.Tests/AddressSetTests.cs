@@ -133,7 +133,7 @@ public class AddressSetTests : PriviLinTestBase
             Row(4, "E", "Buchstaben", "Weg", "abc", "Ort"));
         set.KasPersons.Insert(0, new KasPerson(99, 5, "", "", "F", "", "Ohne", "", "", "Weg", "", null!, "Ort", "", "", "", "", "", "", "", "", "", "", "", ""));
         SelectSets(window, set);
-        // The work ends after the customer was deselected.
+        // The customer is deselected, as if while the work ran; here it ends at once.
         Get<ListBox>(window, "LstCustomers").SelectedIndex = -1;
 
         Click(Get<Button>(window, "BtnRepair"));
@@ -176,7 +176,7 @@ public class AddressSetTests : PriviLinTestBase
         Assert.Equal(new[] { 2 }, Result("intersection").Select(p => p.refsid));
         Assert.Equal(new[] { 1, 3 }, Result("symmetric_difference").Select(p => p.refsid));
 
-        var (combined, rest) = new CombineAddresses(new ProgressWindow()).Perform(new() { a, b }, "unbekannt", CombineAddresses.CombineType.refsid, false, true).Result;
+        var (combined, _) = new CombineAddresses(new ProgressWindow()).Perform(new() { a, b }, "unbekannt", CombineAddresses.CombineType.refsid, false, true).Result;
         Assert.Null(combined);
         Assert.Contains(a, Settings._instance.addressSets.addresses);
 
