@@ -13,7 +13,7 @@ namespace PriviLin
         public static string? CreateFinalMarkdownString(int id)
         {
             KasPerson? mainperson = null;
-            string add = "";
+            string address = "";
             int rowCount = 0;
             foreach(KasAddressList list in Settings._instance.addressSets.addresses)
             {
@@ -56,7 +56,7 @@ namespace PriviLin
                         }
                     }
                 }
-                add = "**" + displayCountry + "**";
+                address = "**" + displayCountry + "**";
                 rowCount += 1;
             }
             // The PO-box postcode takes precedence over the street postcode. If it is used, the PO
@@ -73,23 +73,23 @@ namespace PriviLin
                 // the method then returns null.
                 KasPerson.SetUsedPLZ(id, normalizedPPLZ);
 
-                add = normalizedPPLZ + " " + mainperson.ort + "\n" + add;
+                address = normalizedPPLZ + " " + mainperson.ort + "\n" + address;
                 rowCount += 1;
                 if (!string.IsNullOrWhiteSpace(mainperson.postfach))
                 {
-                    add = "Postfach " + mainperson.postfach.Trim() + "\n" + add;
+                    address = "Postfach " + mainperson.postfach.Trim() + "\n" + address;
                     rowCount += 1;
                 }
                 else if (!string.IsNullOrWhiteSpace(mainperson.strasse))
                 {
-                    add = mainperson.strasse.Trim() + "\n" + add;
+                    address = mainperson.strasse.Trim() + "\n" + address;
                     rowCount++;
                 }
 
                 string namedata = CreateNameLine(mainperson.anredzus, mainperson.anrede, mainperson.titel, mainperson.vorname, mainperson.adel, mainperson.name, mainperson.namezus);
                 if (!string.IsNullOrWhiteSpace(namedata))
                 {
-                    add = namedata + "\n" + add;
+                    address = namedata + "\n" + address;
                     rowCount += 1;
                 }
 
@@ -117,7 +117,7 @@ namespace PriviLin
                         Console.WriteLine("ERROR 15821");
                     }
                 }
-                add = finalnames + "\n" + add;
+                address = finalnames + "\n" + address;
             }
             else if (!string.IsNullOrEmpty(mainperson.ort) && CheckPLZ(mainperson.plz, mainperson.land))
             {
@@ -128,23 +128,23 @@ namespace PriviLin
                 }
                 KasPerson.SetUsedPLZ(id, normalizedPLZ);
 
-                add = normalizedPLZ + " " + mainperson.ort + "\n" + add;
+                address = normalizedPLZ + " " + mainperson.ort + "\n" + address;
                 rowCount += 1;
                 if (!string.IsNullOrWhiteSpace(mainperson.strasse))
                 {
-                    add = mainperson.strasse.Trim() + "\n" + add;
+                    address = mainperson.strasse.Trim() + "\n" + address;
                     rowCount += 1;
                 }
                 else if (!string.IsNullOrWhiteSpace(mainperson.postfach))
                 {
-                    add = "Postfach " + mainperson.postfach.Trim() + "\n" + add;
+                    address = "Postfach " + mainperson.postfach.Trim() + "\n" + address;
                     rowCount += 1;
                 }
 
                 string namedata = CreateNameLine(mainperson.anredzus, mainperson.anrede, mainperson.titel, mainperson.vorname, mainperson.adel, mainperson.name, mainperson.namezus);
                 if (!string.IsNullOrWhiteSpace(namedata))
                 {
-                    add = namedata + "\n" + add;
+                    address = namedata + "\n" + address;
                     rowCount += 1;
                 }
 
@@ -169,11 +169,11 @@ namespace PriviLin
                         Console.WriteLine("ERROR 15821");
                     }
                 }
-                add = finalnames + "\n" + add;
+                address = finalnames + "\n" + address;
             }
             if(rowCount > 1)
             {
-                return add;
+                return address;
             } 
             else
             {

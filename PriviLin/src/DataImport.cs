@@ -234,39 +234,39 @@ public class DataImport
                 // refsid is read only when has_refsid is true. Otherwise it is 0, even if the file
                 // has a refsid column.
                 if (patch.has_refsid)
-                    patch_refsId = ParseInt(ne("refsid", ref fieldValues));
+                    patch_refsId = ParseInt(GetFieldValue("refsid", ref fieldValues));
 
                 try
                 {
                     // Argument order must match the KasPerson constructor. Any name with no has_
-                    // property on AddressPatch was never put into fieldValues, so ne yields "" for
-                    // it.
+                    // property on AddressPatch was never put into fieldValues, so GetFieldValue
+                    // yields "" for it.
                     var person = new KasPerson(
                         KasPerson.GenerateNewID(kasList.KasPersons.Count),
                         patch_refsId,
-                        ne("anrede", ref fieldValues),
-                        ne("titel", ref fieldValues),
-                        ne("vorname", ref fieldValues),
-                        ne("adel", ref fieldValues),
-                        ne("name", ref fieldValues),
-                        ne("namezus", ref fieldValues),
-                        ne("anredzus", ref fieldValues),
-                        ne("strasse", ref fieldValues),
-                        ne("strasse2", ref fieldValues),
-                        ne("plz", ref fieldValues),
-                        ne("ort", ref fieldValues),
-                        ne("land", ref fieldValues),
-                        ne("pplz", ref fieldValues),
-                        ne("postfach", ref fieldValues),
-                        ne("name1", ref fieldValues),
-                        ne("name2", ref fieldValues),
-                        ne("name3", ref fieldValues),
-                        ne("name4", ref fieldValues),
-                        ne("name5", ref fieldValues),
-                        ne("funktion", ref fieldValues),
-                        ne("funktion2", ref fieldValues),
-                        ne("abteilung", ref fieldValues),
-                        ne("funktionad", ref fieldValues)
+                        GetFieldValue("anrede", ref fieldValues),
+                        GetFieldValue("titel", ref fieldValues),
+                        GetFieldValue("vorname", ref fieldValues),
+                        GetFieldValue("adel", ref fieldValues),
+                        GetFieldValue("name", ref fieldValues),
+                        GetFieldValue("namezus", ref fieldValues),
+                        GetFieldValue("anredzus", ref fieldValues),
+                        GetFieldValue("strasse", ref fieldValues),
+                        GetFieldValue("strasse2", ref fieldValues),
+                        GetFieldValue("plz", ref fieldValues),
+                        GetFieldValue("ort", ref fieldValues),
+                        GetFieldValue("land", ref fieldValues),
+                        GetFieldValue("pplz", ref fieldValues),
+                        GetFieldValue("postfach", ref fieldValues),
+                        GetFieldValue("name1", ref fieldValues),
+                        GetFieldValue("name2", ref fieldValues),
+                        GetFieldValue("name3", ref fieldValues),
+                        GetFieldValue("name4", ref fieldValues),
+                        GetFieldValue("name5", ref fieldValues),
+                        GetFieldValue("funktion", ref fieldValues),
+                        GetFieldValue("funktion2", ref fieldValues),
+                        GetFieldValue("abteilung", ref fieldValues),
+                        GetFieldValue("funktionad", ref fieldValues)
                     );
                     kasList.KasPersons.Add(person);
                 }
@@ -282,7 +282,7 @@ public class DataImport
                 continue;
 
                 //Local function for getting the value of a field
-                string ne(string name, ref Dictionary<string, string> fieldValues)
+                string GetFieldValue(string name, ref Dictionary<string, string> fieldValues)
                 {
                     return fieldValues.TryGetValue(name, out var value) ? value : "";
                 }

@@ -528,11 +528,11 @@ public partial class MainWindow : Window
         // This placeholder stays in use when no set has the selected ID. The rename then changes
         // an object that is not in the settings, so nothing is saved for it.
         KasAddressList current_set = new KasAddressList("");
-        foreach (KasAddressList ba in Settings._instance.addressSets.addresses)
+        foreach (KasAddressList addressSet in Settings._instance.addressSets.addresses)
         {
-            if (ba.ID == currentID)
+            if (addressSet.ID == currentID)
             {
-                current_set = ba;
+                current_set = addressSet;
             }
         }
 
@@ -655,13 +655,13 @@ public partial class MainWindow : Window
             int currentID = (LstCustomerAdressSets.SelectedItem as KasAddressList)?.ID ?? -1;
             try
             {
-                foreach (KasAddressList ba in Settings._instance.addressSets.addresses)
+                foreach (KasAddressList addressSet in Settings._instance.addressSets.addresses)
                 {
-                    if (ba.ID == currentID)
+                    if (addressSet.ID == currentID)
                     {
                         // Stop right after Remove, because continuing a foreach over a List that
                         // was just changed throws InvalidOperationException.
-                        Settings._instance.addressSets.addresses.Remove(ba);
+                        Settings._instance.addressSets.addresses.Remove(addressSet);
                         Settings.Save();
                         RefreshAddressSetListItems(cur_cus_id);
                         break;
@@ -720,7 +720,7 @@ public partial class MainWindow : Window
 
     private void BtnCombineAddressSetSortUp_OnClick(object? sender, RoutedEventArgs e)
     {
-        KasAddressList? latestItems = LstCombineAddressSetSort.SelectedItem as KasAddressList;
+        KasAddressList? movedItem = LstCombineAddressSetSort.SelectedItem as KasAddressList;
         int preIndex = LstCombineAddressSetSort.SelectedIndex;
 
         if (LstCombineAddressSetSort.SelectedIndex == -1) return;
@@ -730,7 +730,7 @@ public partial class MainWindow : Window
             // Removing the item clears the selection, so it is set again after the item is
             // reinserted at its new position.
             LstCombineAddressSetSort.Items.RemoveAt(preIndex);
-            LstCombineAddressSetSort.Items.Insert(preIndex - 1, latestItems);
+            LstCombineAddressSetSort.Items.Insert(preIndex - 1, movedItem);
             LstCombineAddressSetSort.SelectedIndex = preIndex - 1;
         }
         catch
@@ -740,7 +740,7 @@ public partial class MainWindow : Window
 
     private void BtnCombineAddressSetSortDown_OnClick(object? sender, RoutedEventArgs e)
     {
-        KasAddressList? latestItems = LstCombineAddressSetSort.SelectedItem as KasAddressList;
+        KasAddressList? movedItem = LstCombineAddressSetSort.SelectedItem as KasAddressList;
         int preIndex = LstCombineAddressSetSort.SelectedIndex;
 
         if (LstCombineAddressSetSort.SelectedIndex == -1) return;
@@ -748,7 +748,7 @@ public partial class MainWindow : Window
         try
         {
             LstCombineAddressSetSort.Items.RemoveAt(preIndex);
-            LstCombineAddressSetSort.Items.Insert(preIndex + 1, latestItems);
+            LstCombineAddressSetSort.Items.Insert(preIndex + 1, movedItem);
             LstCombineAddressSetSort.SelectedIndex = preIndex + 1;
         }
         catch

@@ -207,13 +207,13 @@ namespace PriviLin
 
         private async void StartAddressRepairer(KasAddressList set)
         {
-            var ProgressWindow = new ProgressWindow();
-            ProgressWindow.Show(_instance);
+            var progressWindow = new ProgressWindow();
+            progressWindow.Show(_instance);
             
-            var checker = new AddressRepair(ProgressWindow);
+            var checker = new AddressRepair(progressWindow);
             await checker.Perform(set);
             
-            ProgressWindow.Close();
+            progressWindow.Close();
             
             Settings.Save();
             if (LstCustomers.SelectedItem is Customer customer)

@@ -884,8 +884,8 @@ namespace PriviLin
             double thirdRowFirstCol = x + w * 0.55;
             
             gfx.DrawLine(XPens.Black, thirdRowFirstCol, y + topRowH + secondRowH, thirdRowFirstCol, y + topRowH + secondRowH + thirdRowH);
-            double thirdRowRightHeartCol = w * 0.42;
-            gfx.DrawLine(XPens.Black, x + thirdRowRightHeartCol, y + topRowH + secondRowH + thirdRowH, x + thirdRowRightHeartCol,  y + h);
+            double fourthRowFirstCol = w * 0.42;
+            gfx.DrawLine(XPens.Black, x + fourthRowFirstCol, y + topRowH + secondRowH + thirdRowH, x + fourthRowFirstCol,  y + h);
             // Five rules at 14 % steps of 0.3 h split the lower left block into six field rows:
             // five of 0.042 h and a last one of 0.05 h down to the sheet edge.
             double rightY1 = y + topRowH + secondRowH + thirdRowH + (thirdRowRightH * 0.14);
@@ -893,11 +893,11 @@ namespace PriviLin
             double rightY3 = y + topRowH + secondRowH + thirdRowH + (thirdRowRightH * 0.42);
             double rightY4 = y + topRowH + secondRowH + thirdRowH + (thirdRowRightH * 0.56);
             double rightY5 = y + topRowH + secondRowH + thirdRowH + (thirdRowRightH * 0.70);
-            gfx.DrawLine(XPens.Black, x, rightY1, x + thirdRowRightHeartCol, rightY1);
-            gfx.DrawLine(XPens.Black, x, rightY2, x + thirdRowRightHeartCol, rightY2);
-            gfx.DrawLine(XPens.Black, x, rightY3, x + thirdRowRightHeartCol, rightY3);
-            gfx.DrawLine(XPens.Black, x, rightY4, x + thirdRowRightHeartCol, rightY4);
-            gfx.DrawLine(XPens.Black, x, rightY5, x + thirdRowRightHeartCol, rightY5);
+            gfx.DrawLine(XPens.Black, x, rightY1, x + fourthRowFirstCol, rightY1);
+            gfx.DrawLine(XPens.Black, x, rightY2, x + fourthRowFirstCol, rightY2);
+            gfx.DrawLine(XPens.Black, x, rightY3, x + fourthRowFirstCol, rightY3);
+            gfx.DrawLine(XPens.Black, x, rightY4, x + fourthRowFirstCol, rightY4);
+            gfx.DrawLine(XPens.Black, x, rightY5, x + fourthRowFirstCol, rightY5);
             gfx.DrawString("Absender:", fontLabel, XBrushes.Black, new XRect(x + 5, y + 4, secondRowFirstCol - 10, 14), XStringFormats.TopLeft);
             gfx.DrawString("Kunden-Nr. Absender:", fontLabel, XBrushes.Black, new XRect(x + secondRowFirstCol + 5, y + 4, secondRowSecondCol - 10, 14), XStringFormats.TopLeft);
             gfx.DrawString("ZKZ/Titel:", fontLabel, XBrushes.Black, new XRect(x + secondRowFirstCol + secondRowSecondCol + 5, y + 4, secondRowThirdCol - 10, 14), XStringFormats.TopLeft);
@@ -926,16 +926,16 @@ namespace PriviLin
 
             gfx.DrawString("Bereich für postalische Zwecke:", fontLabel, XBrushes.Black, new XRect(thirdRowFirstCol + 5, y + topRowH + secondRowH + 4, w - (thirdRowFirstCol - x) - 10, 14), XStringFormats.TopLeft);
 
-            gfx.DrawString("Einlieferungsdatum:", fontLabel, XBrushes.Black, new XRect(x + 5, y + topRowH + secondRowH + thirdRowH + 4, thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
-            gfx.DrawString("AM-Auftragsnummer:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY1 + 4, thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
-            gfx.DrawString("Bundgewicht:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY2 + 4, thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
-            gfx.DrawString("Paletten-Nr.:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY3 + 4, thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
-            gfx.DrawString("Bund-Nr./Bunde auf Palette:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY4 + 4, thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
-            gfx.DrawString("Bund-Nr. von Gesamtanzahl:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY5 + 4, thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("Einlieferungsdatum:", fontLabel, XBrushes.Black, new XRect(x + 5, y + topRowH + secondRowH + thirdRowH + 4, fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("AM-Auftragsnummer:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY1 + 4, fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("Bundgewicht:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY2 + 4, fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("Paletten-Nr.:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY3 + 4, fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("Bund-Nr./Bunde auf Palette:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY4 + 4, fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("Bund-Nr. von Gesamtanzahl:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY5 + 4, fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
             // Values are right-aligned on the same row as their labels, in the part of the left
             // block that starts at 55 % of its width.
-            double rightValColX = x + thirdRowRightHeartCol * 0.55;
-            double rightValColW = thirdRowRightHeartCol - (rightValColX - x) - 5;
+            double rightValColX = x + fourthRowFirstCol * 0.55;
+            double rightValColW = fourthRowFirstCol - (rightValColX - x) - 5;
             gfx.DrawString(ps.rsEinldat, fontText, XBrushes.Black, new XRect(rightValColX, y + topRowH + secondRowH + thirdRowH + 4, rightValColW, 14), XStringFormats.TopRight);
             gfx.DrawString(ps.rsAMANr, fontText, XBrushes.Black, new XRect(rightValColX, rightY1 + 4, rightValColW, 14), XStringFormats.TopRight);
             gfx.DrawString(ps.rsBundGew, fontText, XBrushes.Black, new XRect(rightValColX, rightY2 + 4, rightValColW, 14), XStringFormats.TopRight);
@@ -945,7 +945,7 @@ namespace PriviLin
                 gfx.DrawString($"{bundleOnPallet}/{ps.rsBundNrPal}", fontText, XBrushes.Black, new XRect(rightValColX, rightY4 + 4, rightValColW, 14), XStringFormats.TopRight);
             }
             gfx.DrawString($"{totalBundleNumber}/{grouped_nums.Count}", fontText, XBrushes.Black, new XRect(rightValColX, rightY5 + 4, rightValColW, 14), XStringFormats.TopRight);
-            gfx.DrawString("Feld für Palettenlabel/NVE:", fontLabel, XBrushes.Black, new XRect(x + thirdRowRightHeartCol + 5, y + topRowH + secondRowH + thirdRowH + 4, w - thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("Feld für Palettenlabel/NVE:", fontLabel, XBrushes.Black, new XRect(x + fourthRowFirstCol + 5, y + topRowH + secondRowH + thirdRowH + 4, w - fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
         }
 
         public void CreateInternationalRunningSheets(int setID, string path)
@@ -1037,18 +1037,18 @@ namespace PriviLin
             double thirdRowFirstCol = x + w * 0.55;
             
             gfx.DrawLine(XPens.Black, thirdRowFirstCol, y + topRowH + secondRowH, thirdRowFirstCol, y + topRowH + secondRowH + thirdRowH);
-            double thirdRowRightHeartCol = w * 0.42;
-            gfx.DrawLine(XPens.Black, x + thirdRowRightHeartCol, y + topRowH + secondRowH + thirdRowH, x + thirdRowRightHeartCol,  y + h);
+            double fourthRowFirstCol = w * 0.42;
+            gfx.DrawLine(XPens.Black, x + fourthRowFirstCol, y + topRowH + secondRowH + thirdRowH, x + fourthRowFirstCol,  y + h);
             double rightY1 = y + topRowH + secondRowH + thirdRowH + (thirdRowRightH * 0.14);
             double rightY2 = y + topRowH + secondRowH + thirdRowH + (thirdRowRightH * 0.28);
             double rightY3 = y + topRowH + secondRowH + thirdRowH + (thirdRowRightH * 0.42);
             double rightY4 = y + topRowH + secondRowH + thirdRowH + (thirdRowRightH * 0.56);
             double rightY5 = y + topRowH + secondRowH + thirdRowH + (thirdRowRightH * 0.70);
-            gfx.DrawLine(XPens.Black, x, rightY1, x + thirdRowRightHeartCol, rightY1);
-            gfx.DrawLine(XPens.Black, x, rightY2, x + thirdRowRightHeartCol, rightY2);
-            gfx.DrawLine(XPens.Black, x, rightY3, x + thirdRowRightHeartCol, rightY3);
-            gfx.DrawLine(XPens.Black, x, rightY4, x + thirdRowRightHeartCol, rightY4);
-            gfx.DrawLine(XPens.Black, x, rightY5, x + thirdRowRightHeartCol, rightY5);
+            gfx.DrawLine(XPens.Black, x, rightY1, x + fourthRowFirstCol, rightY1);
+            gfx.DrawLine(XPens.Black, x, rightY2, x + fourthRowFirstCol, rightY2);
+            gfx.DrawLine(XPens.Black, x, rightY3, x + fourthRowFirstCol, rightY3);
+            gfx.DrawLine(XPens.Black, x, rightY4, x + fourthRowFirstCol, rightY4);
+            gfx.DrawLine(XPens.Black, x, rightY5, x + fourthRowFirstCol, rightY5);
             gfx.DrawString("Absender:", fontLabel, XBrushes.Black, new XRect(x + 5, y + 4, secondRowFirstCol - 10, 14), XStringFormats.TopLeft);
             gfx.DrawString("Kunden-Nr. Absender:", fontLabel, XBrushes.Black, new XRect(x + secondRowFirstCol + 5, y + 4, secondRowSecondCol - 10, 14), XStringFormats.TopLeft);
             gfx.DrawString("ZKZ/Titel:", fontLabel, XBrushes.Black, new XRect(x + secondRowFirstCol + secondRowSecondCol + 5, y + 4, secondRowThirdCol - 10, 14), XStringFormats.TopLeft);
@@ -1075,14 +1075,14 @@ namespace PriviLin
 
             gfx.DrawString("Bereich für postalische Zwecke:", fontLabel, XBrushes.Black, new XRect(thirdRowFirstCol + 5, y + topRowH + secondRowH + 4, w - (thirdRowFirstCol - x) - 10, 14), XStringFormats.TopLeft);
 
-            gfx.DrawString("Einlieferungsdatum:", fontLabel, XBrushes.Black, new XRect(x + 5, y + topRowH + secondRowH + thirdRowH + 4, thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
-            gfx.DrawString("AM-Auftragsnummer:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY1 + 4, thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
-            gfx.DrawString("Bundgewicht:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY2 + 4, thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
-            gfx.DrawString("Paletten-Nr.:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY3 + 4, thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
-            gfx.DrawString("Bund-Nr./Bunde auf Palette:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY4 + 4, thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
-            gfx.DrawString("Bund-Nr. von Gesamtanzahl:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY5 + 4, thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
-            double rightValColX = x + thirdRowRightHeartCol * 0.55;
-            double rightValColW = thirdRowRightHeartCol - (rightValColX - x) - 5;
+            gfx.DrawString("Einlieferungsdatum:", fontLabel, XBrushes.Black, new XRect(x + 5, y + topRowH + secondRowH + thirdRowH + 4, fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("AM-Auftragsnummer:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY1 + 4, fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("Bundgewicht:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY2 + 4, fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("Paletten-Nr.:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY3 + 4, fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("Bund-Nr./Bunde auf Palette:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY4 + 4, fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("Bund-Nr. von Gesamtanzahl:", fontLabel, XBrushes.Black, new XRect(x + 5, rightY5 + 4, fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
+            double rightValColX = x + fourthRowFirstCol * 0.55;
+            double rightValColW = fourthRowFirstCol - (rightValColX - x) - 5;
             gfx.DrawString(ps.rsEinldat, fontText, XBrushes.Black, new XRect(rightValColX, y + topRowH + secondRowH + thirdRowH + 4, rightValColW, 14), XStringFormats.TopRight);
             gfx.DrawString(ps.rsAMANr, fontText, XBrushes.Black, new XRect(rightValColX, rightY1 + 4, rightValColW, 14), XStringFormats.TopRight);
             gfx.DrawString(ps.rsBundGew, fontText, XBrushes.Black, new XRect(rightValColX, rightY2 + 4, rightValColW, 14), XStringFormats.TopRight);
@@ -1092,7 +1092,7 @@ namespace PriviLin
                 gfx.DrawString($"{bundleOnPallet}/{ps.rsBundNrPal}", fontText, XBrushes.Black, new XRect(rightValColX, rightY4 + 4, rightValColW, 14), XStringFormats.TopRight);
             }
             gfx.DrawString($"{totalBundleNumber}/{grouped_nums.Count}", fontText, XBrushes.Black, new XRect(rightValColX, rightY5 + 4, rightValColW, 14), XStringFormats.TopRight);
-            gfx.DrawString("Feld für Palettenlabel/NVE:", fontLabel, XBrushes.Black, new XRect(x + thirdRowRightHeartCol + 5, y + topRowH + secondRowH + thirdRowH + 4, w - thirdRowRightHeartCol - 10, 14), XStringFormats.TopLeft);
+            gfx.DrawString("Feld für Palettenlabel/NVE:", fontLabel, XBrushes.Black, new XRect(x + fourthRowFirstCol + 5, y + topRowH + secondRowH + thirdRowH + 4, w - fourthRowFirstCol - 10, 14), XStringFormats.TopLeft);
         }
 
         public List<(int Item1, string Item2, string Item3, string Item4, int Item5)> GroupAddresses(int setID)

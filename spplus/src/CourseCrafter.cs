@@ -228,12 +228,12 @@ namespace spplus
             // two.
             for (int semester = 1; semester <= 4; semester++)
             {
-                int triviaGuard = 0;
+                int splitGuard = 0;
                 while (GeneratedCourses.Count(c => c.semester == semester) < Settings.Instance.NumCoursesPerSemester[semester - 1])
                 {
-                    triviaGuard++;
+                    splitGuard++;
                     // The guard allows at most 19 splits per semester.
-                    if (triviaGuard >= 20) break;
+                    if (splitGuard >= 20) break;
 
                     // Only courses with at least twice their reduced minimum qualify, and only if
                     // their sport may still run another course in this semester.

@@ -19,10 +19,10 @@ public class WikiService
         // ignored.
         if (Global._instance != null && !string.IsNullOrWhiteSpace(Global._instance.wiki_storage_path))
         {
-            var gp = PathUtilities.NormalizeFileSystemPath(Global._instance.wiki_storage_path);
+            var storagePath = PathUtilities.NormalizeFileSystemPath(Global._instance.wiki_storage_path);
             // A relative path resolves against the current working directory at construction time,
             // not against the executable's folder.
-            WikiRootFullPath = Path.IsPathRooted(gp) ? gp : Path.Combine(Directory.GetCurrentDirectory(), gp);
+            WikiRootFullPath = Path.IsPathRooted(storagePath) ? storagePath : Path.Combine(Directory.GetCurrentDirectory(), storagePath);
             // In this branch WikiRoot holds the absolute path. In the other branch it keeps the
             // normalized argument, which may be relative.
             WikiRoot = WikiRootFullPath;
