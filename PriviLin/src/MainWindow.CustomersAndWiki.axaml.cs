@@ -41,7 +41,7 @@ namespace PriviLin
         {
             MakeCalcManVisible();
             // Checking needs a selected set; its ID is passed on.
-            if ((LstCustomerAdressSets.SelectedIndex) == -1)
+            if (LstCustomerAdressSets.SelectedIndex == -1)
             {
                 MessageBox.Show(null, "Bitte zunächst ein Adress-Set auswählen", "Kein Adress-Set ausgewählt",
                     MessageBoxButton.Ok);
@@ -113,9 +113,8 @@ namespace PriviLin
 
                 if (!string.IsNullOrWhiteSpace(expandToPath))
                 {
-                    TreeViewItem? foundNode;
                     // Only the expansion side effect is wanted here; the found node is ignored.
-                    ExpandAndFindNode(nodes, expandToPath, out foundNode);
+                    ExpandAndFindNode(nodes, expandToPath, out _);
                 }
 
                 if (!string.IsNullOrWhiteSpace(selectPath))
@@ -395,7 +394,6 @@ namespace PriviLin
 
         private void TbSettingsCustomerName_OnTextChanged(object sender, TextChangedEventArgs e)
         {
-            var index = LstSettingsCustomers.SelectedIndex;
             if (LstSettingsCustomers.SelectedIndex == -1)
             {
                 return;
@@ -447,7 +445,7 @@ namespace PriviLin
         /// </summary>
         private void SetSettingsCustomerEnabledState(bool enable = true)
         {
-            foreach (var o in new List<object>()
+            foreach (var control in new List<Control>()
                      {
                          BtnSettingsImportCustomerAddressPatch,
                          GrdCSVDividerButtonsAndTb,
@@ -457,7 +455,7 @@ namespace PriviLin
                          TbSettingsCustomerSenderAddress
                      })
             {
-                (o as Control).IsEnabled = enable;
+                control.IsEnabled = enable;
             }
         }
 
@@ -532,7 +530,6 @@ namespace PriviLin
         {
             try
             {
-                var index = LstSettingsCustomers.SelectedIndex;
                 if (LstSettingsCustomers.SelectedIndex == -1)
                 {
                     return;
@@ -736,7 +733,6 @@ namespace PriviLin
         {
             try
             {
-                var index = LstSettingsCustomers.SelectedIndex;
                 if (LstSettingsCustomers.SelectedIndex == -1)
                 {
                     return;
@@ -781,7 +777,6 @@ namespace PriviLin
 
         private void TbSettingsCustomerCsvSeparator_OnTextChanged(object sender, TextChangedEventArgs e)
         {
-            var index = LstSettingsCustomers.SelectedIndex;
             if (LstSettingsCustomers.SelectedIndex == -1)
             {
                 return;
@@ -830,7 +825,7 @@ namespace PriviLin
             {
                 // With no customer selected, the null from "as" throws here, and the exception is
                 // logged instead of a combine starting.
-                StartCombine(address_list, Convert.ToInt32((LstCustomers.SelectedItem as Customer).ID), "difference",
+                StartCombine(address_list, (LstCustomers.SelectedItem as Customer).ID, "difference",
                     GetCombiningTyp());
             }
             catch (Exception exception)
@@ -849,7 +844,7 @@ namespace PriviLin
 
             try
             {
-                StartCombine(address_list, Convert.ToInt32((LstCustomers.SelectedItem as Customer).ID), "union",
+                StartCombine(address_list, (LstCustomers.SelectedItem as Customer).ID, "union",
                     GetCombiningTyp());
             }
             catch (Exception exception)
@@ -868,7 +863,7 @@ namespace PriviLin
 
             try
             {
-                StartCombine(address_list, Convert.ToInt32((LstCustomers.SelectedItem as Customer).ID),
+                StartCombine(address_list, (LstCustomers.SelectedItem as Customer).ID,
                     "intersection", GetCombiningTyp());
             }
             catch (Exception exception)
@@ -895,7 +890,7 @@ namespace PriviLin
                 address_list.Add((KasAddressList)item);
             }
 
-            StartCombine(address_list, Convert.ToInt32((LstCustomers.SelectedItem as Customer).ID),
+            StartCombine(address_list, (LstCustomers.SelectedItem as Customer).ID,
                 "symdiff", GetCombiningTyp());
         }
     }

@@ -118,9 +118,9 @@ public partial class MainWindow : Window
             TbExpMargMarginLeft.Value = (decimal)settings.pageMarginLeftMm;
             TbExpMargMarginRight.Value = (decimal)settings.pageMarginRightMm;
 
-            NudExpRnsPlzcount.Value = (decimal)settings.rsNumGrouped;
-            TbExpMargRowsPerPage.Value = (decimal)settings.rowsPerPage;
-            NudExpMargColumnsPerPage.Value = (decimal)settings.columnsPerPage;
+            NudExpRnsPlzcount.Value = settings.rsNumGrouped;
+            TbExpMargRowsPerPage.Value = settings.rowsPerPage;
+            NudExpMargColumnsPerPage.Value = settings.columnsPerPage;
             NudExpMargFontSize.Value = (decimal)settings.fontSize;
             NudExpMargSmallFontSize.Value = (decimal)settings.smallFontSize;
 
@@ -135,8 +135,8 @@ public partial class MainWindow : Window
             TbExpRnsEinldat.Text = settings.rsEinldat;
             TbExpRnsAMANr.Text = settings.rsAMANr;
             TbExpRnsBundGew.Text = settings.rsBundGew;
-            NudExpRnsPalNr.Value = (decimal)settings.rsPalNr;
-            NudExpRnsBundNrPal.Value = (decimal)settings.rsBundNrPal;
+            NudExpRnsPalNr.Value = settings.rsPalNr;
+            NudExpRnsBundNrPal.Value = settings.rsBundNrPal;
 
 
         }
@@ -793,7 +793,7 @@ public partial class MainWindow : Window
 
     private void BtnAdmgmt_OnClick(object? sender, RoutedEventArgs e)
     {
-        if (Addressmanagement.IsVisible && Addressmanagement.IsVisible) TcMain.SelectedIndex = 1;
+        if (Addressmanagement.IsVisible) TcMain.SelectedIndex = 1;
     }
     
     #endregion

@@ -374,7 +374,7 @@ public partial class MainWindow : Window
             Settings.Instance.Sports.Remove(LbSportCourses.SelectedItem as Sport);
             RefreshCoursesList();
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             
         }
@@ -489,7 +489,7 @@ public partial class MainWindow : Window
         if (files == null || files.Count == 0)
             return;
 
-        var data = import.ImportResultFromJson(files[0].Path.LocalPath.ToString());
+        var data = import.ImportResultFromJson(files[0].Path.LocalPath);
         
         if (data != null && data.Count > 0)
         {

@@ -360,7 +360,7 @@ public partial class MainWindow : Window
         if(file is null) return;
         if(file.Count == 0) return;
         
-        List<Student> importedStudents = import.ImportStudentsFromFile(file[0].Path.LocalPath.ToString());
+        List<Student> importedStudents = import.ImportStudentsFromFile(file[0].Path.LocalPath);
 
         // Imported students are added to the ones already loaded, not put in their place.
         foreach (Student student in importedStudents)
