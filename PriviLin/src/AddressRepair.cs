@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using static System.Net.WebRequestMethods;
 
 namespace PriviLin
 {

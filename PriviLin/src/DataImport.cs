@@ -131,7 +131,7 @@ public class DataImport
 
             using var reader = new StreamReader(pathToCsv.LocalPath);
 
-            //Read and parse the CSV file header ---
+            //Read and parse the CSV file header
             var headerLine = reader.ReadLine();
             if (headerLine == null)
             {
@@ -141,18 +141,18 @@ public class DataImport
 
             var headers = ParseCsvLine(headerLine, separator);
 
-            //New KasAddressList ---
+            //New KasAddressList
             var kasList = new KasAddressList(
                 await KasAddressList.GenerateName(Path.GetFileNameWithoutExtension(pathToCsv.LocalPath), false));
 
-            //  Mapping between KasPerson field name and AdressPatch boolean property ---
+            //  Mapping between KasPerson field name and AdressPatch boolean property
             // We'll iterate over AdressPatch properties using reflection.
             var patchType = typeof(AddressPatch);
             // IgnoreCase applies to both the has_ scan and the later GetProperty(fieldName +
             // "_is") lookup, so property casing does not matter.
             var bindingFlags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase;
 
-            // Get all properties that represent "has_" booleans ---
+            // Get all properties that represent "has_" booleans
             var hasProperties = patchType.GetProperties(bindingFlags)
                 .Where(p => p.PropertyType == typeof(bool) && p.Name.StartsWith("has_", StringComparison.OrdinalIgnoreCase))
                 .ToArray();
@@ -164,24 +164,24 @@ public class DataImport
                 
                 var values = ParseCsvLine(line, separator);
 
-                // Build a dictionary to hold values for each KasPerson field ---
+                // Build a dictionary to hold values for each KasPerson field
 
                 var fieldValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
                 foreach (var hasProperty in hasProperties)
                 {
-                    //Derive the field name: e.g. "has_anrede" -> "anrede" ---
+                    //Derive the field name: e.g. "has_anrede" -> "anrede"
                     var fieldName = hasProperty.Name.Substring(4);
 
-                    // Get the value of the has_X boolean ---
+                    // Get the value of the has_X boolean
                     var flag = false;
                     if (hasProperty.GetValue(patch) is bool boolValue)
                         flag = boolValue;
 
-                    // Get corresponding <field>_is string property (e.g. anrede_is) ---
+                    // Get corresponding <field>_is string property (e.g. anrede_is)
                     var isProperty = patchType.GetProperty(fieldName + "_is", bindingFlags);
 
-                    // Determine which header to use ---
+                    // Determine which header to use
                     string? desiredHeader = null;
                     // A set has_X flag whose X_is property is absent or null leaves desiredHeader
                     // empty. The field then stays "" and the fallback below is skipped. A cleared
@@ -193,7 +193,7 @@ public class DataImport
                         desiredHeader = fieldName;
 
 
-                    // Try to find the index of the desired header in the CSV.---
+                    // Try to find the index of the desired header in the CSV.
                     // If not found, fallback to matching by field name.
                     var fieldValue = "";
                     if (!string.IsNullOrEmpty(desiredHeader))

@@ -11,7 +11,6 @@ using System.IO;
 using System.Linq;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
-using System.Reflection.Emit;
 using Avalonia;
 using Newtonsoft.Json;
 using PriviLin.Wiki;
